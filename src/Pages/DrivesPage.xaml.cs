@@ -423,7 +423,7 @@ public sealed partial class DrivesPage : Page
         if (letter is not { Length: 1 } || !char.IsAsciiLetter(letter[0]))
             throw new InvalidOperationException(Loc.T("This volume has no usable drive letter."));
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-            Path.Combine(Environment.SystemDirectory, "explorer.exe"), letter + ":\\") { UseShellExecute = true });
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"), letter + ":\\") { UseShellExecute = true });
     }
 
     /// <summary>

@@ -228,7 +228,8 @@ public static class DiskService
 
     public static void ReadSupportedSize(string json, out ulong min, out ulong max)
     {
-        var i = json.IndexOf('{');
+        // An array of one range starts with a bracket, so parsing starts there when it comes first.
+        var i = json.IndexOfAny(['{', '[']);
         if (i < 0) throw new InvalidOperationException("Windows returned no size range.");
         using var doc = JsonDocument.Parse(json[i..]);
         var root = doc.RootElement;

@@ -51,9 +51,9 @@ public static class FileSearch
     public static bool Matches(FileHit f, SearchOptions o)
     {
         if (f.Size < o.MinSize) return false;
-        // FileKind.Other in the options means "any kind", so a search can never ask for unknown
-        // extensions alone.
-        if (o.Kind != FileKind.Other && f.Kind != o.Kind) return false;
+        // FileKind.Any in the options lets every kind through. Other keeps the files whose
+        // extension is in none of the lists, which KindOf reports as Other.
+        if (o.Kind != FileKind.Any && f.Kind != o.Kind) return false;
         // The cut-off is taken from o.Now rather than the clock, so one search uses one instant.
         // For example, Now minus 7 days keeps files written within the past week.
         if (o.ModifiedWithinDays > 0 && f.Modified < o.Now.AddDays(-o.ModifiedWithinDays)) return false;

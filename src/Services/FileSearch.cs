@@ -1,6 +1,6 @@
 namespace CalviRa.Services;
 
-public enum FileKind { All, Image, Video, Audio, Document, Archive }
+public enum FileKind { Any, Picture, Video, Audio, Document, Archive, Program, Other }
 
 /// <summary>One search hit.</summary>
 public sealed record FileHit(string Path, long Size, DateTime Modified, FileKind Kind)

@@ -20,7 +20,7 @@ public static class MergeFileCopy
         return DiskSafety.Partition(disk, source) +
                "if([string]$part.DriveLetter -ne " + Ps.Q(source.Letter) + "){throw 'Source drive letter changed. Scan again.'};" +
                "$sourceVolume=Get-Volume -Partition $part -ErrorAction Stop;" +
-               DiskSafety.Partition(disk, windows, allowWindows: true) +
+               DiskSafety.Partition(disk, windows, allowWindowsVolume: true) +
                "if([string]$part.DriveLetter -ne " + Ps.Q(windows.Letter) + "){throw 'Windows drive letter changed. Scan again.'};" +
                "$targetVolume=Get-Volume -Partition $part -ErrorAction Stop;" +
                "if($sourceVolume.Size -le 0 -or $targetVolume.SizeRemaining -lt ($sourceVolume.Size-$sourceVolume.SizeRemaining+2GB)){throw 'Available space could not be verified or is insufficient.'};" +

@@ -264,7 +264,7 @@ public static class MergePlanner
     /// <summary>
     /// Sizes under 1000 MiB are shown in MB so they never appear as "0.9 GB".
     /// </summary>
-    private static string Size(ulong b) => b < 1000 * 1024 * 1024UL
+    internal static string Size(ulong b) => b < 1000 * 1024 * 1024UL
         ? $"{b / 1048576.0:0} MB" : $"{b / 1073741824.0:0.#} GB";
 }
 

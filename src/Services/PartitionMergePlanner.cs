@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace CalviRa.Services;
 
-public enum MergeOpKind { Shrink, DeleteRecovery, MoveRecovery, CreatePartition, Grow }
+public enum MergeOpKind { DisableWinRE, DeletePartition, ExtendWindows, CreateRecovery, EnableWinRE, Verify }
 
 /// <summary>One step of the guided operation, simple enough to show before asking for permission.</summary>
 public sealed record MergeOp(

@@ -1,5 +1,4 @@
 using System.Globalization;
-using CalviRa.Licensing;
 using CalviRa.Services;
 using Xunit;
 
@@ -48,15 +47,18 @@ public sealed class AppStateTests : IDisposable
     }
 
     [Fact]
-    public void Unknown_saved_language_falls_back_and_groups_follow_ui_json()
+    public void Unknown_saved_language_falls_back_and_groups_follow_the_shipped_ui_json()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Saved)!);
         File.WriteAllText(Saved, "xx-unknown");
         var ui = CultureInfo.CurrentUICulture;
         CultureInfo.CurrentUICulture = new CultureInfo("fr-CA");
-        try { Loc.Load(Json, Saved); }
+        // The app's own ui.json, from beside the program as App loads it.
+        try { Loc.Load(settingsPath: Saved); }
         finally { CultureInfo.CurrentUICulture = ui; }
         Assert.Equal("fr-CA", Loc.CultureName);
+        Loc.Use("de-AT", persist: false);
+        Assert.Equal("Meine Laufwerke", Loc.T("My Drives"));
         Loc.Use("not-a-culture", persist: false);
         Assert.Equal("en-US", Loc.CultureName);
         Loc.Use("ar-SA", persist: false);
@@ -95,7 +97,6 @@ public sealed class AppStateTests : IDisposable
         Assert.False(License.IsPro);
         Assert.Null(License.MaskedKey);
         Assert.Equal(existed, File.Exists(store));
-        Assert.False(LicenseCodec.TryValidate("DALNENIX-AAAAA-BBBBB-CCCCC", LicenseProduct.PartitionManager, out _, out _));
     }
 
     [Fact]

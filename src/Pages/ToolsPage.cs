@@ -57,10 +57,10 @@ public sealed class ToolsPage : Page
             try
             {
                 if (!d.IsReady || d.DriveType is not (DriveType.Fixed or DriveType.Removable)) continue;
+                choices.Add($"{d.Name.TrimEnd('\\')}  {d.VolumeLabel}  ·  {Ui.Size(d.TotalSize)}");
                 // Stored upper-case so comparisons with the system drive letter and the scripts
                 // see one form.
                 _letters.Add(char.ToUpperInvariant(d.Name[0]));
-                choices.Add($"{d.Name.TrimEnd('\\')}  {d.VolumeLabel}  ·  {Ui.Size(d.TotalSize)}");
             }
             catch (Exception ex) { failure ??= ex.Message; }
         }

@@ -145,9 +145,9 @@ public static class PartitionRecords
 
     internal static byte[]? Read(FileStream stream, ulong diskSize, ulong offset, int count)
     {
-        // Requests over 1 MiB, of zero length, past the end of the disk, or beyond a signed stream
+        // Requests over 8 MiB, of zero length, past the end of the disk, or beyond a signed stream
         // position return null rather than throwing.
-        if (count <= 0 || count > 1024 * 1024 || offset > diskSize ||
+        if (count <= 0 || count > 8 * 1024 * 1024 || offset > diskSize ||
             (ulong)count > diskSize - offset || offset > long.MaxValue)
         {
             return null;

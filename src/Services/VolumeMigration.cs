@@ -41,8 +41,11 @@ public static class VolumeMigration
             $"$target=[string](Get-Partition -DiskNumber {destinationDisk.Number} -PartitionNumber $new.PartitionNumber -ErrorAction Stop).DriveLetter;" +
             "if(-not $target -or [int][char]$target -eq 0){throw 'The new partition got no drive letter. The source was kept.'};" +
             "& \"$env:SystemRoot\\System32\\robocopy.exe\" " + Ps.Q(source.Letter + ":\\.") + " ($target+':\\.') /E /COPY:DAT /XJ /XD 'System Volume Information' '$RECYCLE.BIN' /R:1 /W:1 /NP /NFL /NDL;" +
-            "$code=$LASTEXITCODE;if($code -lt 0 -or $code -ge 8){throw ('Some files were not copied (robocopy code '+$code+'). The source was kept.')};" +
-            "'Copy finished on '+$target+':. The source was kept. The copy is not bootable.'";
+            "$code=$LASTEXITCODE;if($code -lt 0 -or $code -ge 16){throw ('Some files were not copied (robocopy code '+$code+'). The source was kept.')};" +
+            // Bit 8 alone means some files (in use on a running Windows volume, or unreadable) were
+            // skipped after their retries; the rest was copied.
+            "$skipped=if($code -band 8){' Files in use or not readable were skipped (robocopy code '+$code+').'}else{''};" +
+            "'Copy finished on '+$target+':.'+$skipped+' The source was kept. The copy is not bootable.'";
 
         var summary = string.Join("\n",
             Loc.F("Source: {0}: {1}, {2} used. It is only read and is not changed.", source.Letter,

@@ -32,7 +32,9 @@ public class MigrationTests
         Assert.Contains($"New-Partition -DiskNumber 1 -Offset {MB} -Size {40 * GB} -AssignDriveLetter", plan.Script);
         Assert.Contains("-FileSystem exFAT -NewFileSystemLabel 'Backup'", plan.Script);
         Assert.Contains("robocopy.exe\" 'C:\\.' ($target+':\\.') /E /COPY:DAT /XJ /XD 'System Volume Information' '$RECYCLE.BIN' /R:1 /W:1", plan.Script);
-        Assert.Contains("$code -ge 8){throw", plan.Script);
+        // Only a fatal robocopy code fails the copy; bit 8 alone (files in use skipped) still finishes.
+        Assert.Contains("$code -ge 16){throw", plan.Script);
+        Assert.Contains("if($code -band 8){' Files in use or not readable were skipped (robocopy code '+$code+').'}", plan.Script);
         Assert.EndsWith("The source was kept. The copy is not bootable.'", plan.Script);
 
         Assert.Contains("C: Windows, 20 GB used", plan.Summary);

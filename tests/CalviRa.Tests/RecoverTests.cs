@@ -18,6 +18,16 @@ public class RecoverTests
 
         public void Write(ulong offset, byte[] data) => _blocks[offset] = data;
 
+        public void Save(FileStream stream)
+        {
+            stream.SetLength((long)size);
+            foreach (var (at, data) in _blocks)
+            {
+                stream.Position = (long)at;
+                stream.Write(data);
+            }
+        }
+
         public byte[]? Read(ulong offset, int count)
         {
             if (offset + (ulong)count > size) return null;
@@ -201,8 +211,14 @@ public class RecoverTests
     public void Search_finds_boot_sectors_in_free_space_only(bool deep)
     {
         var (disk, listed, image) = Lost();
+        // Read as the app reads a drive: PartitionRecords.Read on a FileStream, clamped to the disk
+        // size as LostPartitionFinder.ReadClamped is.
+        using var stream = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.DeleteOnClose);
+        image.Save(stream);
+        byte[]? ReadClamped(ulong offset, int count) => offset >= disk.Size ? null :
+            PartitionRecords.Read(stream, disk.Size, offset, (int)Math.Min((ulong)count, disk.Size - offset));
 
-        var result = LostPartitionFinder.Search(disk, listed, deep, 0, image.Read, null, CancellationToken.None);
+        var result = LostPartitionFinder.Search(disk, listed, deep, 0, ReadClamped, null, CancellationToken.None);
 
         Assert.True(result.Completed);
         Assert.Equal(disk.Size, result.Reached);

@@ -68,7 +68,7 @@ public static class MergePlanner
         }
         plan.OldSize = windows.Size;
 
-        var parts = disk.Parts.Where(p => !p.IsFree).OrderBy(p => p.Offset).ToList();
+        var parts = disk.Parts.Where(p => !p.IsFree && p.Type != "Extended").OrderBy(p => p.Offset).ToList();
         // The size check is written as a subtraction against the remaining space so that offset
         // plus size cannot overflow a ulong.
         if (parts.Any(p => p.Size == 0 || p.Offset > disk.Size || p.Size > disk.Size - p.Offset)
@@ -197,7 +197,7 @@ public static class MergePlanner
         if (disk.Style == "MBR" && plan.Recovery is not null)
         {
             // Removing and re-creating the Recovery slot must not exceed the MBR primary limit.
-            var primaries = disk.Parts.Count(p => !p.IsFree && !p.InExtended && p.Type != "Held");
+            var primaries = disk.Parts.Count(p => !p.IsFree && !p.InExtended && p.Type is not ("Held" or "Logical"));
             // The deleted Recovery slot and the re-created one cancel out, so only the removed
             // data partitions lower the primary count.
             var after = primaries - plan.Remove.Count - 1 + 1;

@@ -55,6 +55,29 @@ public class MergeTests
         Assert.Equal(100 * GB, Part(disk, "C").Size);
     }
 
+    [Fact]
+    public void Plan_merges_D_on_an_MBR_disk_with_logical_drives_after_it()
+    {
+        ulong c = MB, re = c + 100 * GB, d = re + 500 * MB, ext = d + 50 * GB;
+        var json = $"{{\"Disks\":{{\"Number\":0,\"UniqueId\":\"HDD\",\"Size\":{200 * GB},\"Style\":\"MBR\"}},\"Parts\":[" +
+            $"{{\"Disk\":0,\"Number\":1,\"Offset\":{c},\"Size\":{100 * GB},\"Type\":\"IFS\",\"Letter\":\"C\",\"IsBoot\":true}}," +
+            $"{{\"Disk\":0,\"Number\":2,\"Offset\":{re},\"Size\":{500 * MB},\"Type\":\"Recovery\"}}," +
+            $"{{\"Disk\":0,\"Number\":3,\"Offset\":{d},\"Size\":{50 * GB},\"Type\":\"IFS\",\"Letter\":\"D\"}}," +
+            $"{{\"Disk\":0,\"Number\":4,\"Offset\":{ext},\"Size\":{40 * GB},\"Type\":\"Extended\"}}," +
+            $"{{\"Disk\":0,\"Number\":5,\"Offset\":{ext + MB},\"Size\":{10 * GB},\"Type\":\"Logical\",\"Letter\":\"E\"}}," +
+            $"{{\"Disk\":0,\"Number\":6,\"Offset\":{ext + 20 * GB},\"Size\":{10 * GB},\"Type\":\"Logical\",\"Letter\":\"F\"}}]," +
+            $"\"Vols\":[{{\"Letter\":\"C\",\"FS\":\"NTFS\",\"Size\":{100 * GB},\"Free\":0}},{{\"Letter\":\"D\",\"FS\":\"NTFS\",\"Size\":{50 * GB},\"Free\":0}}]}}";
+        var disk = DiskService.Parse(json).Single();
+
+        var plan = MergePlanner.Plan(disk, "C", [Part(disk, "D")], bitLockerOn: false);
+
+        Assert.True(plan.Ok, string.Join(" ", plan.Blockers));
+        Assert.Equal(
+            [MergeOpKind.DisableWinRE, MergeOpKind.DeletePartition, MergeOpKind.DeletePartition, MergeOpKind.ExtendWindows,
+             MergeOpKind.CreateRecovery, MergeOpKind.EnableWinRE, MergeOpKind.Verify],
+            plan.Ops.Select(o => o.Kind));
+    }
+
     public static TheoryData<string, string> Blocked => new()
     {
         { "fat", "Only NTFS can be extended" },

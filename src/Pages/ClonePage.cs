@@ -223,6 +223,7 @@ public sealed class ClonePage : Page
             ulong biggest = d.Parts.Where(p => p.IsFree && (!p.InExtended || d.Style == "MBR")).Select(p => p.Size).DefaultIfEmpty(0UL).Max();
             string why = d.IsOffline ? Loc.T("offline")
                        : d.IsReadOnly ? Loc.T("read-only")
+                       : d.LayoutError.Length > 0 ? d.LayoutError
                        : d.Style != "GPT" && d.Style != "MBR" ? Loc.T("not initialized — initialize it in My Drives")
                        : biggest == 0 ? Loc.T("no unallocated space — back up its files, delete its partition in My Drives, then Refresh")
                        : biggest < need ? Loc.F("only {0} unallocated, {1} needed", Ui.Size(biggest), Ui.Size(need))

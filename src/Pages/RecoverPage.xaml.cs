@@ -224,10 +224,9 @@ public sealed class RecoverPage : Page
                 List<PartitionRecord> found = result.Found;
                 if (result.Completed)
                 {
-                    // A completed search clears any resume point, so the next full search starts
-                    // again at 0.
-                    _resumeDisk = null;
-                    _resumeFrom = 0;
+                    // A completed full search clears the resume point, so the next full search
+                    // starts again at 0. A quick search leaves it as it was.
+                    if (deep) { _resumeDisk = null; _resumeFrom = 0; }
                     _status.Text = found.Count == 0
                         ? Loc.T(deep
                             ? "Full search finished. No lost partition found. The disk was not changed."
@@ -236,10 +235,9 @@ public sealed class RecoverPage : Page
                 }
                 else
                 {
-                    // A stopped quick search leaves no resume point. Only a full search keeps
-                    // result.Reached for continuing.
-                    _resumeDisk = deep ? disk : null;
-                    _resumeFrom = result.Reached;
+                    // A stopped quick search leaves the resume point as it was. Only a full search
+                    // keeps result.Reached for continuing.
+                    if (deep) { _resumeDisk = disk; _resumeFrom = result.Reached; }
                     _status.Text = $"{Loc.T("Search stopped. Press Full search to continue where it stopped.")} "
                                  + Loc.F("{0} found so far.", found.Count);
                 }

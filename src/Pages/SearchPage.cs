@@ -207,7 +207,7 @@ public sealed class SearchPage : Page
             // "/select," and the path are passed as separate arguments, so explorer opens the
             // folder with the file highlighted. Any failure to start it is ignored.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe")
-                { ArgumentList = { "/select,", path }, UseShellExecute = false });
+                { ArgumentList = { "/select,", path }, UseShellExecute = false })?.Dispose();
         }
         catch { }
     }

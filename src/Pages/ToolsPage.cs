@@ -105,7 +105,7 @@ public sealed class ToolsPage : Page
         {
             var mmc = Path.Combine(Environment.SystemDirectory, "mmc.exe");
             var msc = Path.Combine(Environment.SystemDirectory, "diskmgmt.msc");
-            Process.Start(new ProcessStartInfo(mmc, $"\"{msc}\"") { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(mmc, $"\"{msc}\"") { UseShellExecute = true })?.Dispose();
             return Task.CompletedTask;
         }, needsDrive: false));
         content.Children.Add(grid);

@@ -277,8 +277,8 @@ public static class DiskService
         label = (label ?? "").Trim();
         if (label.Any(c => char.IsControl(c) || @"\/:*?""<>|".Contains(c)))
             return "Volume labels cannot contain \\ / : * ? \" < > | or control characters.";
-        // Limit is 11 for FAT variants, 15 for exFAT and 32 otherwise, counted after trimming.
-        int max = fileSystem switch { "FAT32" or "FAT" or "FAT16" or "FAT12" => 11, "exFAT" => 15, _ => 32 };
+        // Limit is 11 for FAT variants and exFAT and 32 otherwise, counted after trimming.
+        int max = fileSystem switch { "FAT32" or "FAT" or "FAT16" or "FAT12" or "exFAT" => 11, _ => 32 };
         return label.Length <= max ? null : $"{fileSystem} labels can be at most {max} characters.";
     }
 

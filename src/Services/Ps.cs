@@ -57,8 +57,8 @@ public static class Ps
     }
 
     /// <summary>
-    /// Single quotes are doubled, the PowerShell escape inside a single-quoted literal; null
-    /// becomes an empty literal.
+    /// Single quotes, and the typographic ones PowerShell also takes as quotes, are doubled, the
+    /// PowerShell escape inside a single-quoted literal; null becomes an empty literal.
     /// </summary>
-    public static string Q(string s) => "'" + (s ?? "").Replace("'", "''") + "'";
+    public static string Q(string s) => "'" + System.Text.RegularExpressions.Regex.Replace(s ?? "", "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
 }

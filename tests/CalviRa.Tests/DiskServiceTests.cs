@@ -117,8 +117,7 @@ public class DiskServiceTests
     {
         Assert.Null(DiskService.LabelError("  ELEVENCHARS  ", "FAT32"));
         Assert.NotNull(DiskService.LabelError("TWELVE CHARS", "FAT32"));
-        Assert.Null(DiskService.LabelError(new string('x', 15), "exFAT"));
-        Assert.NotNull(DiskService.LabelError(new string('x', 16), "exFAT"));
+        Assert.NotNull(DiskService.LabelError("TWELVE CHARS", "exFAT"));
         Assert.Null(DiskService.LabelError(new string('x', 32), "NTFS"));
         Assert.NotNull(DiskService.LabelError(new string('x', 33), "NTFS"));
         Assert.NotNull(DiskService.LabelError("a:b", "NTFS"));

@@ -31,6 +31,8 @@ public class MigrationTests
         Assert.Contains(DiskSafety.FreeSpace(Target, free, 40 * GB), plan.Script);
         Assert.Contains($"New-Partition -DiskNumber 1 -Offset {MB} -Size {40 * GB} -AssignDriveLetter", plan.Script);
         Assert.Contains("-FileSystem exFAT -NewFileSystemLabel 'Backup'", plan.Script);
+        // A typographic apostrophe also ends a PowerShell literal, so it is doubled as ' is.
+        Assert.Contains("-NewFileSystemLabel 'Bob’’s'", VolumeMigration.Plan(Source, Windows(), Target, free, "NTFS", "Bob’s").Script);
         Assert.Contains("robocopy.exe\" 'C:\\.' ($target+':\\.') /E /COPY:DAT /XJ /XD 'System Volume Information' '$RECYCLE.BIN' /R:1 /W:1", plan.Script);
         // Only a fatal robocopy code fails the copy; bit 8 alone (files in use skipped) still finishes.
         Assert.Contains("$code -ge 16){throw", plan.Script);

@@ -135,7 +135,7 @@ public sealed class ClonePage : Page
             foreach (var p in d.Parts)
             {
                 // Free regions under 64 MiB (67,108,864 bytes) are ignored.
-                if (!p.IsFree || p.Size < 64UL * 1024 * 1024) continue;
+                if (!p.IsFree || p.Size < DiskService.MinCreateBytes) continue;
                 // Free space inside an extended partition is usable only on MBR disks, so it is
                 // dropped for GPT.
                 if (p.InExtended && d.Style != "MBR") continue;

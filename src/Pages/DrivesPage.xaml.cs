@@ -489,15 +489,15 @@ public sealed partial class DrivesPage : Page
     {
         // The free size is rounded down to whole MiB. For example, 1,050,000,000 bytes becomes
         // 1001 MiB, which is 1,049,624,576 bytes.
-        var max = free.Size / (1UL << 20) * (1UL << 20); // what the map says, down to whole MB
+        var max = free.Size / DiskService.MB * DiskService.MB; // what the map says, down to whole MB
         // Free areas under 64 MiB are refused before any dialog is shown.
-        if (max < 64UL << 20)
+        if (max < DiskService.MinCreateBytes)
         {
             await Ui.Message(XamlRoot, Loc.T("Not enough space"), Loc.T("This free area is too small for a partition."));
             return;
         }
 
-        var minGb = DiskService.BytesToGb(64UL << 20);
+        var minGb = DiskService.BytesToGb(DiskService.MinCreateBytes);
         var maxGb = DiskService.BytesToGb(max);
         var size = new NumberBox { Header = Loc.F("Size in GB (up to {0:0.###})", maxGb), Minimum = minGb, Maximum = maxGb, Value = maxGb, SmallChange = .01, LargeChange = 1.0, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline };
         var fs = FsBox("NTFS");

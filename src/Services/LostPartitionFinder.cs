@@ -13,7 +13,7 @@ public static class LostPartitionFinder
     /// <summary>
     /// A disk of at most this size is reported complete without reading.
     /// </summary>
-    private const ulong Mib = 1048576;
+    private const ulong Mib = DiskService.MB;
     private const int Probe = 8192;
     /// <summary>
     /// Each deep read covers 4 MiB of start positions plus Probe - 512 extra bytes, so a boot

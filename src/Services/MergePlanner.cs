@@ -13,7 +13,7 @@ namespace CalviRa.Services;
 /// </summary>
 public static class MergePlanner
 {
-    public const ulong GB = 1073741824UL;
+    public const ulong GB = DiskService.GB;
 
     /// <summary>Smallest size of a re-created Recovery partition.</summary>
     public const ulong MinRecoveryBytes = 1 * GB;

@@ -38,8 +38,7 @@ public sealed class MergePage : Page
         root.Children.Add(_stepBar);
         root.Children.Add(_body);
 
-        var scroll = new ScrollViewer { Content = root };
-        Content = scroll;
+        Content = new ScrollViewer { Content = root };
         Loaded += async (_, _) => await ScanAsync();
     }
 
@@ -164,7 +163,7 @@ public sealed class MergePage : Page
         };
         // Confirmation text is the drive letters of the removed partitions, separated by spaces,
         // for example "D E". When none of them has a letter, the fixed word MERGE is used instead.
-        // The same rule is rebuilt at click time on line 194.
+        // The same rule is rebuilt at click time below.
         var letters = plan.Remove.Where(p => p.Letter.Length > 0).Select(p => p.Letter.ToUpperInvariant()).ToList();
         var typed = new TextBox { Header = Loc.F("Type {0} to confirm", letters.Count > 0 ? string.Join(" ", letters) : "MERGE"), MaxWidth = 260, HorizontalAlignment = HorizontalAlignment.Left };
         // Dry-run: shows the exact helper scripts and logs every operation without changing anything.

@@ -290,18 +290,15 @@ public sealed class RecoverPage : Page
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 HorizontalContentAlignment = HorizontalAlignment.Left,
             };
-            // Each button gets its own copy of the record, so a click selects that button's
-            // record.
-            PartitionRecord chosen = r;
             b.Click += (_, _) =>
             {
-                _chosen = chosen;
+                _chosen = r;
                 // Restore also requires a disk the records came from. After ClearScan, a leftover
                 // button cannot enable it.
-                _restore.IsEnabled = chosen.Restorable && _scanned != null;
-                _status.Text = chosen.Restorable
+                _restore.IsEnabled = r.Restorable && _scanned != null;
+                _status.Text = r.Restorable
                     ? Loc.T("This record can be restored after you confirm. Nothing has been written.")
-                    : chosen.Note;
+                    : r.Note;
             };
             _results.Children.Add(b);
         }

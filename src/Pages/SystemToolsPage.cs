@@ -91,8 +91,7 @@ if(-not $out){'No BitLocker drives found.'}else{$out+='';$out+='Lost a key for a
         wp.Children.Add(b);
         root.Children.Add(Ui.Card(wp));
 
-        var scroll = new ScrollViewer { Content = root };
-        Content = scroll;
+        Content = new ScrollViewer { Content = root };
         // Disks are listed when the page is loaded rather than in the constructor, so the async
         // query does not block building the page.
         Loaded += async (_, _) => await LoadUsbAsync();

@@ -50,11 +50,10 @@ public static class DiskService
         {
             var d = disks.FirstOrDefault(x => x.Number == (int)N(e, "Disk"));
             if (d is null) continue;
-            string letter = S(e, "Letter");
             var p = new PartInfo
             {
                 Disk = d.Number,
-                Number = (int)N(e, "Number"), Letter = letter,
+                Number = (int)N(e, "Number"), Letter = S(e, "Letter"),
                 Offset = N(e, "Offset"), Size = N(e, "Size"),
                 IsSystem = B(e, "IsSystem"), IsBoot = B(e, "IsBoot"), Type = S(e, "Type"),
                 Guid = S(e, "Guid"), IsReadOnly = B(e, "IsReadOnly"), IsHidden = B(e, "IsHidden"),

@@ -523,8 +523,7 @@ public static class PartitionRecords
 
     private static ulong U64(byte[] bytes, int offset) => BitConverter.ToUInt64(bytes, offset);
 
-    private 
-        static readonly Guid BasicData = new("EBD0A0A2-B9E5-4433-87C0-68B6B72699C7");
+    private static readonly Guid BasicData = new("EBD0A0A2-B9E5-4433-87C0-68B6B72699C7");
     private static readonly Guid EfiSystem = new("C12A7328-F81F-11D2-BA4B-00A0C93EC93B");
     private static readonly Guid Reserved = new("E3C9E316-0B5C-4DB8-817D-F92DF00215AE");
     private static readonly Guid Recovery = new("DE94BBA4-06D1-4D40-A16A-BFD50179D6AC");
